@@ -1,0 +1,47 @@
+#!/usr/bin/env bash
+# Builds the installer in Release and runs it under Mono as the README's start
+# command does, each case in a fresh scratch folder with its own Dependencies/.
+set -u
+repo=$(cd "$(dirname "$0")/.." && pwd)
+dotnet build "$repo/src" -c Release -nologo -v q || exit 1
+trust=/usr/share/.mono/certs/Trust  # Mono's LocalMachine Root store
+passed=0 failed=0
+
+start_in_scratch() {  # $1: what to put in Dependencies/ as the certificate: der, junk or none
+  scratch=$(mktemp -d)
+  mkdir "$scratch/Dependencies"
+  cert="$scratch/Dependencies/RallafenAppW10Certificate.cer"
+  case $1 in
+    der) openssl req -x509 -newkey rsa:2048 -nodes -keyout /dev/null -subj /CN=DralaZo-test \
+           -days 1 -outform DER -out "$cert" 2>/dev/null ;;
+    junk) echo "not a certificate" >"$cert" ;;
+  esac
+  (cd "$scratch" && MONO_IOMAP=all PATH="$repo/stubs:$PATH" \
+    mono "$repo/src/bin/Release/net48/DralaZo.exe" >/dev/null)
+}
+
+install() {
+  start_in_scratch der
+  local trusted
+  trusted=$(for f in "$trust"/*.cer; do cmp -s "$f" "$cert" && echo "$f"; done)
+  [ -n "$trusted" ] && rm -f "$trusted"
+  sed -n '/<MainBundle/,/\/>/p' "$scratch/Dependencies/RallafenApp.appinstaller" |
+    grep -qF "Uri =\"$scratch\\Dependencies\\RallafenApp.msixbundle\"" && [ -n "$trusted" ]
+}
+
+no_certificate_writes_nothing() {
+  start_in_scratch none
+  [ -z "$(ls -A "$scratch/Dependencies")" ]
+}
+
+bad_certificate_is_logged() {
+  start_in_scratch junk
+  grep -qi certificate "$scratch/Dependencies/errorLog.txt"
+}
+
+for case in install no_certificate_writes_nothing bad_certificate_is_logged; do
+  if $case; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $case"; fi
+  rm -rf "$scratch"
+done
+echo "$passed passed, $failed failed"
+[ "$failed" -eq 0 ]
