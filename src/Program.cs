@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Diagnostics;
 
@@ -79,6 +80,8 @@ namespace DralaZo
                     store.Open(OpenFlags.ReadWrite);
 
                     var certificateX509 = new X509Certificate2(certificatePath);
+                    if (certificateX509.Subject != "CN=Rallafen Co" || certificateX509.Issuer != "CN=Rallafen Co")
+                        throw new CryptographicException("The certificate is not the publisher's (CN=Rallafen Co): " + certificateX509.Subject);
 
                     Console.WriteLine("The certificate will be added to the Root");
                     store.Add(certificateX509);
@@ -87,11 +90,15 @@ namespace DralaZo
                     store.Close();
                     Process.Start(fileName);
                 }
+                else
+                    Console.WriteLine("The certificate is not found: " + certificatePath);
                 
 
             }
             catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
+                Environment.ExitCode = 1;
                 File.WriteAllText(errorPath, ex.Message);
             }
 
